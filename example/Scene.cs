@@ -48,8 +48,8 @@ public class Scene
     }
 
     /// <summary>
-    /// One fixed step: physics moves the thrown ball, then BallScript's FixedUpdate runs with the
-    /// given keys held.
+    /// One frame of one fixed step: physics moves the thrown ball, then BallScript's FixedUpdate runs
+    /// with the given keys held.
     /// </summary>
     public void Step(params KeyCode[] keys)
     {
@@ -60,6 +60,7 @@ public class Scene
         Input.heldKeys.Clear();
         Input.heldKeys.UnionWith(keys);
         Ball.SendMessage("FixedUpdate");
+        GameObject.EndFrame();
     }
 
     void Roll()

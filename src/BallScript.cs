@@ -402,6 +402,9 @@ public class BallScript : MonoBehaviour
         var objects = GameObject.FindGameObjectsWithTag("Enemy").ToList();
         foreach (var obj in objects)
         {
+            // Destroy waits for the frame's end; inactive at once, the old blocks are not found by
+            // a fixed step that runs before it.
+            obj.SetActive(false);
             Destroy(obj);
         }
         prevSpacePressTime = DateTime.Now;

@@ -130,7 +130,9 @@ public class GameTests
         Throw();
         PlayToEnd();
 
-        scene.Step(KeyCode.Space);
+        // The engine may run the next fixed step in the same frame, before Destroy takes effect.
+        Input.heldKeys.Add(KeyCode.Space);
+        Game.SendMessage("FixedUpdate");
         Assert.Empty(Stacks);
         Assert.Equal(new Vector3(0, 1, -5), Game.CapsuleBall.position);
         Assert.Equal(Vector3.zero, Game.CapsuleBall.velocity);

@@ -50,22 +50,17 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Takes the object and its children out of the scene at once.
+        /// Takes the object and its children out of the scene when the frame ends.
         /// </summary>
-        public static void Destroy(GameObject obj)
-        {
-            GameObject.scene.Remove(obj);
-            foreach (var child in obj.transform.children)
-            {
-                Destroy(child.gameObject);
-            }
-        }
+        public static void Destroy(GameObject obj) => GameObject.destroyed.Add(obj);
     }
 
     public class GameObject : Object
     {
         internal static readonly List<GameObject> scene = new List<GameObject>();
+        internal static readonly List<GameObject> destroyed = new List<GameObject>();
         public string tag = "Untagged";
+        bool active = true;
         public readonly Transform transform;
 
         /// <summary>
@@ -83,9 +78,35 @@ namespace UnityEngine
         /// </summary>
         public static void ClearScene() => scene.Clear();
 
-        public static GameObject[] FindGameObjectsWithTag(string tag) => scene.Where(o => o.tag == tag).ToArray();
+        /// <summary>
+        /// Ends a frame for a host: what Destroy was given leaves the scene with its children.
+        /// </summary>
+        public static void EndFrame()
+        {
+            foreach (var obj in destroyed)
+            {
+                Remove(obj);
+            }
+            destroyed.Clear();
+        }
 
-        public static GameObject FindGameObjectWithTag(string tag) => scene.FirstOrDefault(o => o.tag == tag);
+        static void Remove(GameObject obj)
+        {
+            scene.Remove(obj);
+            foreach (var child in obj.transform.children)
+            {
+                Remove(child.gameObject);
+            }
+        }
+
+        public void SetActive(bool value) => active = value;
+
+        /// <summary>
+        /// Only active objects are found.
+        /// </summary>
+        public static GameObject[] FindGameObjectsWithTag(string tag) => scene.Where(o => o.active && o.tag == tag).ToArray();
+
+        public static GameObject FindGameObjectWithTag(string tag) => scene.FirstOrDefault(o => o.active && o.tag == tag);
     }
 
     public class Transform
