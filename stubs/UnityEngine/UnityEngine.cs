@@ -102,11 +102,11 @@ namespace UnityEngine
         public void SetActive(bool value) => active = value;
 
         /// <summary>
-        /// Only active objects are found.
+        /// Only active objects are found, here and in FindGameObjectWithTag.
         /// </summary>
         public static GameObject[] FindGameObjectsWithTag(string tag) => scene.Where(o => o.active && o.tag == tag).ToArray();
 
-        public static GameObject FindGameObjectWithTag(string tag) => scene.FirstOrDefault(o => o.active && o.tag == tag);
+        public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
     }
 
     public class Transform
