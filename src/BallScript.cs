@@ -288,9 +288,9 @@ public class BallScript : MonoBehaviour
                     continue;
                 }
 
-                // Despite the name, true means the cell is free: it is cleared when the 1×1
-                // footprint meets an existing block.
-                bool over_lap = true;
+                // True while the cell is free: it is cleared when the 1×1 footprint meets an
+                // existing block.
+                bool is_free = true;
                 foreach (var e in enemies)
                 {
                     var e_left = e.transform.position.x - 0.5f;
@@ -304,13 +304,13 @@ public class BallScript : MonoBehaviour
                     {
                         if ((e_front <= front && front < e_back) || (e_front <= back && back < e_back))
                         {
-                            over_lap = false;
+                            is_free = false;
                             break;
                         }
                     }
                 }
 
-                if (over_lap)
+                if (is_free)
                 {
                     positionList.Add(new Vector3(x, 0, z));
                 }
